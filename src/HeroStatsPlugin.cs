@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
@@ -9,6 +10,7 @@ using RoR2;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace HeroStats
 {
@@ -504,5 +506,298 @@ namespace HeroStats
         public int count;
         public float luck;
         public float damage;
+    }
+
+    // ------------------------------------------------------------------
+    //  Панель статистики персонажа
+    // ------------------------------------------------------------------
+
+    internal class StatsPanel : MonoBehaviour
+    {
+        public static void Create(HUD hud)
+        {
+            // если у HUD есть mainContainer — панель кладём туда, иначе прямо на HUD
+            Transform parent = hud.mainContainer != null ? hud.mainContainer.transform : hud.transform;
+
+            GameObject go = new GameObject("HeroStatsPanel", typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+
+            StatsPanel panel = go.AddComponent<StatsPanel>();
+            panel.hud = hud;
+            panel.Build();
+        }
+
+        private HUD hud;
+        private RectTransform rect;
+        private Image background;
+        private TextMeshProUGUI text;
+        private float nextRefresh;
+
+        // ----- позиция -----
+
+        // под основной валютой, рядом со счётчиками лунных монет и микросхем
+        private static readonly FieldInfo LunarCoinField = AccessTools.Field(typeof(HUD), "lunarCoinContainer");
+        private static readonly FieldInfo VoidCoinField  = AccessTools.Field(typeof(HUD), "voidCoinContainer");
+
+        private void Place()
+        {
+            // Y is negated so that a positive OffsetY moves the panel down.
+            Vector2 offset = new Vector2(HeroStatsPlugin.OffsetX.Value, -HeroStatsPlugin.OffsetY.Value);
+            HeroStatsPlugin.PanelAnchor anchor = HeroStatsPlugin.Anchor.Value;
+
+            // If the objective tracker is missing or hidden, the method falls through to the
+            // currency anchor check and then to the fixed position.
+            if (anchor == HeroStatsPlugin.PanelAnchor.Objectives && ObjectivesBottomRight(out Vector3 bottomRight))
+            {
+                // прижат верхним правым углом к нижнему правому углу трекера задач
+                rect.pivot = new Vector2(1f, 1f);
+                // Setting the world position first and then adding to anchoredPosition shifts the
+                // panel by the offset from that corner, in the parent's units.
+                rect.position = bottomRight;
+                rect.anchoredPosition += offset;
+                return;
+            }
+
+            if (anchor == HeroStatsPlugin.PanelAnchor.Coins)
+            {
+                RectTransform currency = LowestCurrency();
+                if (currency != null)
+                {
+                    // под той валютой, что находится ниже всех
+                    currency.GetWorldCorners(corners);
+                    rect.pivot = new Vector2(0f, 1f);
+                    rect.position = corners[0];
+                    rect.anchoredPosition += offset;
+                    return;
+                }
+            }
+
+            // иначе — по заданной позиции на экране
+            rect.pivot = new Vector2(0f, 1f);
+            // The fixed position uses screen fractions as anchors, with the offset measured from
+            // that point.
+            rect.anchorMin = rect.anchorMax = new Vector2(HeroStatsPlugin.PositionX.Value, HeroStatsPlugin.PositionY.Value);
+            rect.anchoredPosition = offset;
+        }
+
+        // Нижний правый угол трекера задач: правый край панели и нижняя точка
+        // самой нижней видимой задачи
+        private readonly Vector3[] corners = new Vector3[4];
+        private ObjectivePanelController objectives;
+
+        private bool ObjectivesBottomRight(out Vector3 point)
+        {
+            point = Vector3.zero;
+            // The lookup is cached. Passing true also finds an inactive tracker, and its
+            // visibility is checked separately below.
+            if (objectives == null) objectives = hud.GetComponentInChildren<ObjectivePanelController>(true);
+            if (objectives == null || !objectives.gameObject.activeInHierarchy) return false;
+
+            ((RectTransform)objectives.transform).GetWorldCorners(corners);
+            float right = corners[3].x; // правый край панели задач
+            float bottom = float.MaxValue;
+
+            // сами задачи лежат в дочернем контейнере; берём нижнюю точку видимых задач
+            RectTransform container = objectives.objectiveTrackerContainer;
+            if (container != null)
+            {
+                for (int i = 0; i < container.childCount; i++)
+                {
+                    if (!(container.GetChild(i) is RectTransform child) || !child.gameObject.activeInHierarchy) continue;
+                    child.GetWorldCorners(corners);
+                    bottom = Mathf.Min(bottom, corners[0].y);
+                }
+                // If no task is visible, the bottom of the container is used, so point stays
+                // finite.
+                if (bottom == float.MaxValue) { container.GetWorldCorners(corners); bottom = corners[0].y; }
+            }
+            else bottom = corners[3].y;
+
+            point = new Vector3(right, bottom, corners[3].z);
+            return true;
+        }
+
+        private RectTransform LowestCurrency()
+        {
+            RectTransform lowest = null;
+            float lowestY = float.MaxValue;
+
+            GameObject[] candidates =
+            {
+                hud.moneyText != null ? hud.moneyText.gameObject : null,
+                LunarCoinField != null ? LunarCoinField.GetValue(hud) as GameObject : null,
+                VoidCoinField != null ? VoidCoinField.GetValue(hud) as GameObject : null,
+            };
+            foreach (GameObject candidate in candidates)
+            {
+                if (candidate == null || !candidate.activeInHierarchy) continue;
+                if (!(candidate.transform is RectTransform currency)) continue;
+                currency.GetWorldCorners(corners);
+                // Smallest world y means lowest on screen; an inactive currency is skipped.
+                if (corners[0].y < lowestY) { lowestY = corners[0].y; lowest = currency; }
+            }
+            return lowest;
+        }
+
+        private void Build()
+        {
+            rect = (RectTransform)transform;
+            rect.pivot = new Vector2(0f, 1f);
+
+            background = gameObject.AddComponent<Image>();
+            background.color = new Color(0f, 0f, 0f, 0.45f);
+            background.raycastTarget = false;
+
+            VerticalLayoutGroup layout = gameObject.AddComponent<VerticalLayoutGroup>();
+            layout.padding = new RectOffset(12, 14, 8, 10);
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+
+            ContentSizeFitter fitter = gameObject.AddComponent<ContentSizeFitter>();
+            fitter.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+            fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+
+            GameObject textGo = new GameObject("Text", typeof(RectTransform));
+            textGo.transform.SetParent(transform, false);
+            text = textGo.AddComponent<TextMeshProUGUI>();
+
+            // шрифт интерфейса игры
+            TextMeshProUGUI sample = hud.GetComponentInChildren<TextMeshProUGUI>(true);
+            if (sample != null) text.font = sample.font;
+
+            text.richText = true;
+            text.raycastTarget = false;
+            text.enableWordWrapping = false;
+            text.alignment = TextAlignmentOptions.TopLeft;
+        }
+
+        private void Update()
+        {
+            bool show = HeroStatsPlugin.ShowPanel.Value && hud.targetBodyObject != null;
+            // The active state is switched only when it changes, so hiding stays instant and does
+            // not wait for the 0.25 s throttle.
+            if (text.gameObject.activeSelf != show)
+            {
+                text.gameObject.SetActive(show);
+                background.enabled = show;
+            }
+            if (!show || Time.unscaledTime < nextRefresh) return;
+            // Unscaled time keeps the 0.25 s refresh running while the game is paused or slowed
+            // down.
+            nextRefresh = Time.unscaledTime + 0.25f;
+
+            Place();
+            text.fontSize = HeroStatsPlugin.FontSize.Value;
+            if (!hud.targetBodyObject.TryGetComponent<CharacterBody>(out CharacterBody body)) return;
+            text.text = Compose(body);
+            // When every line is switched off the text is empty, and the background is hidden with
+            // it.
+            background.enabled = text.text.Length > 0;
+        }
+
+        // ----- состав -----
+
+        private static void Line(StringBuilder sb, string key, string label, string color, string value)
+        {
+            if (!HeroStatsPlugin.Shown(key)) return;
+            sb.Append(label).Append(": <color=#").Append(color).Append(">").Append(value).Append("</color>\n");
+        }
+
+        private static string Compose(CharacterBody body)
+        {
+            HeroStatsPlugin plugin = HeroStatsPlugin.Instance;
+            StringBuilder sb = new StringBuilder();
+
+            if (HeroStatsPlugin.Shown("Title")) sb.Append("<b>").Append(HeroStatsPlugin.L("Статистика", "Stats")).Append("</b>\n");
+
+            Line(sb, "Damage", HeroStatsPlugin.L("Урон", "Damage"), "f2c46b", HeroStatsPlugin.Num(body.damage));
+            Line(sb, "AttackSpeed", HeroStatsPlugin.L("Скорость атаки", "Attack speed"), "f2c46b", body.attackSpeed.ToString("0.##", CultureInfo.InvariantCulture));
+
+            Line(sb, "Crit", HeroStatsPlugin.L("Шанс крита", "Crit chance"), "f2c46b",
+                body.crit.ToString("0.#", CultureInfo.InvariantCulture) + "%  (x" + body.critMultiplier.ToString("0.##", CultureInfo.InvariantCulture) + ")");
+
+            if (body.bleedChance > 0f)
+                Line(sb, "Bleed", HeroStatsPlugin.L("Кровотечение", "Bleed chance"), "e8473a", body.bleedChance.ToString("0.#", CultureInfo.InvariantCulture) + "%");
+
+            if (body.healthComponent != null)
+            {
+                string value = HeroStatsPlugin.Num(body.healthComponent.health) + " / " + HeroStatsPlugin.Num(body.maxHealth);
+                if (body.maxShield > 0f) value += "  (+" + HeroStatsPlugin.Num(body.healthComponent.shield) + HeroStatsPlugin.L(" щит", " shield") + ")";
+                Line(sb, "Health", HeroStatsPlugin.L("Здоровье", "Health"), "77d14a", value);
+            }
+
+            Line(sb, "Regen", HeroStatsPlugin.L("Реген", "Regen"), "77d14a", HeroStatsPlugin.Num(body.regen) + HeroStatsPlugin.L("/с", "/s"));
+
+            float frontArmor = body.armor;
+            // Positive armor gives 100/(100 + a) of the damage taken: 100 armor means 50%, so a
+            // 50% reduction. Negative armor goes above 100%: −100 gives 2 − 0.5 = 150%, shown as
+            // −50%.
+            float damageTaken = frontArmor >= 0f ? 100f / (100f + frontArmor) : 2f - 100f / (100f - frontArmor);
+            Line(sb, "Armor", HeroStatsPlugin.L("Броня", "Armor"), "77d14a",
+                HeroStatsPlugin.Num(frontArmor) + " | " + ((1f - damageTaken) * 100f).ToString("0.##", CultureInfo.InvariantCulture) + "%");
+
+            Line(sb, "Speed", HeroStatsPlugin.L("Скорость", "Speed"), "6fb4e8", body.moveSpeed.ToString("0.##", CultureInfo.InvariantCulture) + HeroStatsPlugin.L(" м/с", " m/s"));
+
+            if (body.characterMotor != null)
+            {
+                // Clamped at 0, so a jump count above the maximum never shows negative.
+                int jumps = Mathf.Max(0, body.maxJumpCount - body.characterMotor.jumpCount);
+                Line(sb, "Jumps", HeroStatsPlugin.L("Прыжки", "Jumps"), "6fb4e8", jumps + " / " + body.maxJumpCount);
+            }
+
+            Line(sb, "Level", HeroStatsPlugin.L("Уровень", "Level"), "dddddd", ((int)body.level).ToString());
+
+            CharacterMaster master = body.master;
+            if (master != null)
+            {
+                Line(sb, "Gold", HeroStatsPlugin.L("Золото", "Gold"), "f2d24b", HeroStatsPlugin.Num(GoldBank.Total(master)));
+                if (master.luck != 0f) Line(sb, "Luck", HeroStatsPlugin.L("Удача", "Luck"), "6fe8c4", master.luck.ToString("0.##", CultureInfo.InvariantCulture));
+
+                ulong kills = 0;
+                if (master.playerStatsComponent != null && master.playerStatsComponent.currentStats != null)
+                    kills = master.playerStatsComponent.currentStats.GetStatValueULong(global::RoR2.Stats.StatDef.totalKills);
+                Line(sb, "Kills", HeroStatsPlugin.L("Убийства", "Kills"), "f2925a", HeroStatsPlugin.Num(kills));
+            }
+
+            Line(sb, "Dps", "DPS", "f2c46b", HeroStatsPlugin.Num(plugin.Dps()));
+            Line(sb, "MaxHit", HeroStatsPlugin.L("Макс. удар", "Max hit"), "ff6060", HeroStatsPlugin.Num(plugin.maxHit));
+
+            if (HeroStatsPlugin.Shown("ItemCounts") || HeroStatsPlugin.Shown("ItemTiers"))
+            {
+                if (master != null && master.inventory != null) AppendItemCounts(sb, master.inventory);
+            }
+
+            // Every line ends with '\n', so the final break is trimmed to avoid an empty last row.
+            return sb.ToString().TrimEnd('\n');
+        }
+
+        private static void AppendItemCounts(StringBuilder sb, Inventory inv)
+        {
+            Dictionary<ItemTier, int> byTier = new Dictionary<ItemTier, int>();
+            List<ItemTier> order = new List<ItemTier>();
+            int total = 0;
+
+            // Acquisition order lists each item once, so each count is added only once.
+            foreach (ItemIndex index in inv.itemAcquisitionOrder)
+            {
+                ItemDef def = ItemCatalog.GetItemDef(index);
+                if (def == null || def.hidden) continue;
+                int count = inv.GetItemCount(index);
+                if (count <= 0) continue;
+                if (!byTier.ContainsKey(def.tier)) { byTier[def.tier] = 0; order.Add(def.tier); }
+                byTier[def.tier] += count;
+                total += count;
+            }
+            if (total == 0) return;
+            // Tiers are shown in enum order, not in the order they were picked up.
+            order.Sort();
+
+            if (HeroStatsPlugin.Shown("ItemCounts")) sb.Append("<b>").Append(HeroStatsPlugin.L("Предметы", "Items")).Append(": ").Append(HeroStatsPlugin.Num(total)).Append("</b>\n");
+            if (!HeroStatsPlugin.Shown("ItemTiers")) return;
+
+            foreach (ItemTier tier in order)
+                sb.Append("  <color=#").Append(HeroStatsPlugin.Hex(HeroStatsPlugin.TierColor(tier))).Append(">")
+                  .Append(HeroStatsPlugin.TierName(tier)).Append(": ").Append(HeroStatsPlugin.Num(byTier[tier])).Append("</color>\n");
+        }
     }
 }
