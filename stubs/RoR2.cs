@@ -185,9 +185,7 @@ namespace RoR2
         public enum ColorIndex
         {
             None,
-            Tier1Item,
-            Tier2Item,
-            Tier3Item
+            Tier1Item
         }
 
         public static readonly Dictionary<ColorIndex, Color> colors = new Dictionary<ColorIndex, Color>();
@@ -223,16 +221,12 @@ namespace RoR2
     public enum TeamIndex
     {
         None = -1,
-        Neutral,
-        Player,
-        Monster
+        Monster = 2
     }
 
     public enum DamageColorIndex
     {
-        Default,
-        Heal,
-        Item
+        Default
     }
 
     public static class DamageColor

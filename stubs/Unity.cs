@@ -108,7 +108,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         F2 = 284
     }
 
@@ -406,8 +405,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode
         {
-            Unconstrained,
-            MinSize,
             PreferredSize
         }
 
