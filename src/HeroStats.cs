@@ -311,11 +311,13 @@ namespace HeroStats
             {
                 mark = provider.gameObject.AddComponent<TooltipMark>();
             }
-            // если в подсказке уже наш текст — исходным остаётся сохранённое описание
+            // если в подсказке уже наш текст — исходным остаётся сохранённое описание того же предмета,
+            // а для другого предмета берётся его описание по токену
             bool ours = mark.ours != null && provider.overrideBodyText == mark.ours;
             // Keeps the game's own description as the base, so our totals are not appended again
             // to text that already holds them each time the icon refreshes.
-            mark.baseText = ours || provider.bodyText == null ? mark.baseText ?? "" : provider.bodyText;
+            mark.baseText = ours && mark.item != item ? Language.GetString(provider.bodyToken)
+                : ours || provider.bodyText == null ? mark.baseText ?? "" : provider.bodyText;
             mark.item = item;
             mark.count = ___itemCount;
 

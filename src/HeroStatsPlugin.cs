@@ -370,9 +370,11 @@ namespace HeroStats
                 mark = tooltip.gameObject.AddComponent<TooltipMark>();
             }
             // If the tooltip still carries our own text, bodyText would return it. Using that as
-            // the base would nest totals inside totals, so the stored base is kept instead.
+            // the base would nest totals inside totals, so the stored base is kept for the same
+            // item, and an icon moved to another item takes that item's description from its token.
             // Otherwise the game has supplied a new description, and that becomes the base.
-            string freshText = mark.ours != null && tooltip.overrideBodyText == mark.ours ? null : tooltip.bodyText;
+            bool ours = mark.ours != null && tooltip.overrideBodyText == mark.ours;
+            string freshText = ours ? (mark.item == item ? null : Language.GetString(tooltip.bodyToken)) : tooltip.bodyText;
             mark.baseText = freshText ?? mark.baseText ?? "";
             mark.item = item;
             mark.count = ___itemCount;

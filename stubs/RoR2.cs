@@ -350,6 +350,7 @@ namespace RoR2.UI
         {
             itemIndex = args.itemIndex;
             itemCount = args.stackCount;
+            tooltipProvider.bodyToken = ItemCatalog.GetItemDef(itemIndex).descriptionToken;
         }
     }
 

@@ -161,7 +161,6 @@ public class Game
         GameObject icon = new GameObject("ItemIcon", typeof(RectTransform));
         ItemIcon itemIcon = icon.AddComponent<ItemIcon>();
         itemIcon.tooltipProvider = icon.AddComponent<TooltipProvider>();
-        itemIcon.tooltipProvider.bodyToken = ItemCatalog.GetItemDef(item).descriptionToken;
         itemIcon.SetItemIndex(new ItemIcon.SetItemIndexArgs { itemIndex = item, stackCount = count });
         return itemIcon.tooltipProvider;
     }

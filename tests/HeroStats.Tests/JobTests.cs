@@ -147,6 +147,9 @@ namespace HeroStats.Tests
             game.player.luck = 1f;
             Assert.Contains("Всего за 3 шт., удача +1:\n10% (+10% per stack) = 30% (с удачей 51%) chance", World.Plain(tooltip.bodyText));
             Assert.Contains("3-й предмет: 67,56%", World.Plain(game.ShowItem(game.saleStar, 3).bodyText));
+
+            tooltip.GetComponent<ItemIcon>().SetItemIndex(new ItemIcon.SetItemIndexArgs { itemIndex = game.bigGun, stackCount = 1 });
+            Assert.StartsWith(Language.GetString("ITEM_BIGGUN_DESC") + "\n\n", tooltip.bodyText);
         }
 
         [Fact]
