@@ -90,8 +90,8 @@ namespace HeroStats {
                     string between = masked.Substring(0, last.Index);
                     // Reduction wording is searched only in the current sentence, the text after
                     // the last period before the number.
-                    string word = between.Substring(between.LastIndexOf('.') + 1);
-                    bool reduction = ReductionWord.IsMatch(word);
+                    string sentence = between.Substring(between.LastIndexOf('.') + 1);
+                    bool reduction = ReductionWord.IsMatch(sentence);
                     double total = Total(baseValue, per, sign, count, pct, perPct, mode, reduction);
                     string prefix = before.Substring(0, last.Index);
                     sb.Append(luckOn ? AnnotateChances(prefix, luck, english) : prefix);
@@ -115,13 +115,13 @@ namespace HeroStats {
                                                            english)).Append(')');
                     }
                     sb.Append("</color>");
-                    string reading = TagPattern.Replace(
+                    string plainRest = TagPattern.Replace(
                         description.Substring(m.Index + m.Length), "");
                     // The luck note on the total is added only for a percent that reads as a
                     // chance. The text after it includes the rest of the description with tags
                     // removed.
                     if (luckOn && pct && IsChance(masked.Substring(0, last.Index),
-                                                 masked.Substring(last.Index + last.Length) + reading)) {
+                                                 masked.Substring(last.Index + last.Length) + plainRest)) {
                         AppendLuck(sb, total, luck, english);
                     }
                 } else {
@@ -177,17 +177,17 @@ namespace HeroStats {
                 // A value is kept only when a damage word follows it and it does not read as a
                 // chance.
                 if (!(rest.Success && !IsChance(plain.Substring(0, match.Index), plain.Substring(after))
-                      && TryParse(match.Value.TrimEnd('%'), out double standalone))) {
+                      && TryParse(match.Value.TrimEnd('%'), out double percent))) {
                     continue;
                 }
                 if (rest.Groups["per"].Success
-                    && TryParse(rest.Groups["per"].Value, out double rest2perBonus)) {
+                    && TryParse(rest.Groups["per"].Value, out double perStack)) {
                     // An inline "(+X% …)" adds X for each stack beyond the first. The bool records
                     // a TOTAL marker.
-                    standalone += rest2perBonus * Math.Max(0, count - 1);
+                    percent += perStack * Math.Max(0, count - 1);
                 }
                 values.Add(new KeyValuePair<double, bool>(
-                    standalone, rest.Groups["total"].Success));
+                    percent, rest.Groups["total"].Success));
             }
             return values;
         }
@@ -216,7 +216,7 @@ namespace HeroStats {
                 int at = end;
                 // Closing tags are matched in the raw text, because masked has blanks where they
                 // were.
-                Match close = System.Text.RegularExpressions.Regex.Match(
+                Match close = Regex.Match(
                     text.Substring(end), @"^(</[^>]*>)+");
                 if (close.Success) {
                     at += close.Length;
@@ -281,8 +281,8 @@ namespace HeroStats {
             // needs the one before it. Expected items are 2 plus the sum of those chances. With 2
             // stars and no luck: 30%, 4.5% and 0.045%, so about 2.35 items expected.
             for (int i = 0; i < bases.Length; i++) {
-                double percent = LuckyChance(bases[i] + bonus, luck) / 100;
-                chance *= percent;
+                double rollChance = LuckyChance(bases[i] + bonus, luck) / 100;
+                chance *= rollChance;
                 expected += chance;
                 sb.Append('\n').Append(english ? "Item " : "")
                     .Append(i + 3).Append(english ? ": " : "-й предмет: ")
@@ -563,13 +563,13 @@ namespace HeroStats {
                 // Shield appears only when there is shield capacity. Barrier appears whenever it
                 // is above zero.
                 if (health.fullShield > 0) {
-                    current += " <color=#5cb8ff>+" + Format(health.shield) + "</color>";
+                    current += " <color=#" + ShieldColor + ">+" + Format(health.shield) + "</color>";
                 }
                 if (health.barrier > 0) {
-                    current += " <color=#f2d24b>+" + Format(health.barrier) + "</color>";
+                    current += " <color=#" + BarrierColor + ">+" + Format(health.barrier) + "</color>";
                 }
                 if (health.fullShield > 0) {
-                    max += " <color=#5cb8ff>+" + Format(health.fullShield) + "</color>";
+                    max += " <color=#" + ShieldColor + ">+" + Format(health.fullShield) + "</color>";
                 }
             } else {
                 current = Format(health.combinedHealth);
