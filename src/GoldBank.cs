@@ -118,7 +118,7 @@ namespace HeroStats
             {
                 return;
             }
-            AddBank(__instance, (double)(after - MoneyCap));
+            AddBank(__instance, after - MoneyCap);
             amount = MoneyCap - current;
         }
 
@@ -143,7 +143,7 @@ namespace HeroStats
             {
                 return;
             }
-            uint refill = (uint)Math.Min(banked, (double)(MoneyCap - current));
+            uint refill = (uint)Math.Min(banked, MoneyCap - current);
             SetWallet(__instance, current + refill);
             AddBank(__instance, -(double)refill);
         }
@@ -195,7 +195,7 @@ namespace HeroStats
             {
                 return;
             }
-            foreach (RoR2.UI.HUD hud in RoR2.UI.HUD.readOnlyInstanceList)
+            foreach (HUD hud in HUD.readOnlyInstanceList)
             {
                 if (hud.moneyText != __instance)
                 {
