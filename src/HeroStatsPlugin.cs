@@ -208,8 +208,7 @@ namespace HeroStats
             {
                 return;
             }
-            float now = Time.time;
-            recentDamage.Enqueue(new KeyValuePair<float, float>(now, msg.damage));
+            recentDamage.Enqueue(new KeyValuePair<float, float>(Time.time, msg.damage));
             recentDamageSum += msg.damage;
             // maxHit is the largest single counted hit since the last run start.
             if (msg.damage > maxHit)
@@ -730,13 +729,13 @@ namespace HeroStats
 
             Line(sb, "Regen", HeroStatsPlugin.L("Реген", "Regen"), "77d14a", HeroStatsPlugin.Num(body.regen) + HeroStatsPlugin.L("/с", "/s"));
 
-            float frontArmor = body.armor;
+            float armor = body.armor;
             // Positive armor gives 100/(100 + a) of the damage taken: 100 armor means 50%, so a
             // 50% reduction. Negative armor goes above 100%: −100 gives 2 − 0.5 = 150%, shown as
             // −50%.
-            float damageTaken = frontArmor >= 0f ? 100f / (100f + frontArmor) : 2f - 100f / (100f - frontArmor);
+            float damageTaken = armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             Line(sb, "Armor", HeroStatsPlugin.L("Броня", "Armor"), "77d14a",
-                HeroStatsPlugin.Num(frontArmor) + " | " + ((1f - damageTaken) * 100f).ToString("0.##", CultureInfo.InvariantCulture) + "%");
+                HeroStatsPlugin.Num(armor) + " | " + ((1f - damageTaken) * 100f).ToString("0.##", CultureInfo.InvariantCulture) + "%");
 
             Line(sb, "Speed", HeroStatsPlugin.L("Скорость", "Speed"), "6fb4e8", body.moveSpeed.ToString("0.##", CultureInfo.InvariantCulture) + HeroStatsPlugin.L(" м/с", " m/s"));
 
@@ -757,7 +756,7 @@ namespace HeroStats
 
                 ulong kills = 0;
                 if (master.playerStatsComponent != null && master.playerStatsComponent.currentStats != null)
-                    kills = master.playerStatsComponent.currentStats.GetStatValueULong(global::RoR2.Stats.StatDef.totalKills);
+                    kills = master.playerStatsComponent.currentStats.GetStatValueULong(RoR2.Stats.StatDef.totalKills);
                 Line(sb, "Kills", HeroStatsPlugin.L("Убийства", "Kills"), "f2925a", HeroStatsPlugin.Num(kills));
             }
 
